@@ -166,8 +166,7 @@ namespace SelvoVan.AWPIConfiguration.AWPICommonConfiguration
             // Track whether any AWPI configuration objects are found.
             bool found = false;
             // Runs on the executable copy from LoadFile; a type that fails to load throws here,
-            // and the whole assembly is then skipped by the caller's catch, including types
-            // already added.
+            // and the whole assembly is then skipped by the caller's catch.
             Type[] types = assembly.GetTypes();
             foreach (Type type in types)
             {
